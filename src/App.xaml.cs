@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace kaspi_listener_app
+{
+    public partial class App : Application
+    {
+    }
+}
