@@ -253,7 +253,7 @@ namespace kaspi_listener_app
         }
 
         // --- Режим: OCR окна «Связь с телефоном» ---
-        // Windows only: the WinForms, System.Drawing and WinRT types stay inside these methods, so
+        // Windows only: the user32, System.Drawing and WinRT types stay inside these methods, so
         // that the service still loads where they do not exist.
 
         private const uint PW_RENDERFULLCONTENT = 0x00000002;
