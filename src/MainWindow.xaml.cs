@@ -162,11 +162,11 @@ namespace kaspi_listener_app
         /// <summary>
         /// Service messages are shown as given, without the time prefix that Log adds.
         /// </summary>
-        private void ListenerService_OnLog(string obj)
+        private void ListenerService_OnLog(string message)
         {
             Dispatcher.BeginInvoke(new Action(() =>
             {
-                LogConsole.AppendText(obj + "\n");
+                LogConsole.AppendText(message + "\n");
                 LogConsole.ScrollToEnd();
             }));
         }
