@@ -356,8 +356,11 @@ namespace kaspi_listener_app
 
         private void SaveSettingsButton_Click(object sender, RoutedEventArgs e)
         {
-            SaveSettings();
-            MessageBox.Show("Настройки успешно сохранены!", "Информация", MessageBoxButton.OK, MessageBoxImage.Information);
+            // The success message is shown only when the file was written; a failure is already logged.
+            if (SaveSettings())
+            {
+                MessageBox.Show("Настройки успешно сохранены!", "Информация", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
         }
 
         // --- Сохранение и загрузка конфигурации ---
@@ -430,7 +433,7 @@ namespace kaspi_listener_app
             }
         }
 
-        private void SaveSettings()
+        private bool SaveSettings()
         {
             try
             {
@@ -455,10 +458,12 @@ namespace kaspi_listener_app
                 _listenerService.Username = settings.Username;
                 _listenerService.PollIntervalSeconds = settings.PollInterval;
                 _listenerService.Mode = ModeComboBox.SelectedIndex == 1 ? ListenerMode.OcrPhoneLink : ListenerMode.SystemNotifications;
+                return true;
             }
             catch (Exception ex)
             {
                 Log($"⚠️ Ошибка сохранения настроек: {ex.Message}");
+                return false;
             }
         }
 
@@ -622,7 +627,8 @@ namespace kaspi_listener_app
             // Disposing any earlier timer first keeps a single poll loop alive when the request is
             // sent more than once.
             _linkPollTimer?.Dispose();
-            // Runs on a thread-pool thread, first after 5 s and then every 5 s, so anything
+            // Runs on a thread-pool thread, first after 5 s and then 5 s after each answer (the timer
+            // is one-shot and rearmed below, so slow checks never overlap), so anything
             // touching controls, including SaveSettings (it reads the text boxes), is marshalled
             // through the Dispatcher below. Polling goes on until the site reports the device as
             // linked and returns a non-empty token.
@@ -651,7 +657,11 @@ namespace kaspi_listener_app
                         MessageBox.Show("Устройство успешно привязано!", "Поздравляем!", MessageBoxButton.OK, MessageBoxImage.Information);
                     }));
                 }
-            }, null, TimeSpan.FromSeconds(5.0), TimeSpan.FromSeconds(5.0));
+                else
+                {
+                    _linkPollTimer?.Change(TimeSpan.FromSeconds(5.0), Timeout.InfiniteTimeSpan);
+                }
+            }, null, TimeSpan.FromSeconds(5.0), Timeout.InfiniteTimeSpan);
         }
     }
 }
